@@ -32,7 +32,7 @@ namespace tests
         }
     }
 
-    // Each test has where App.config points: svnserve of a repository holding addon/addon.toc, and the upload stub.
+    // Every test gets, where App.config points, svnserve of a repository holding addon/addon.toc and the upload stub.
     public class Form1Tests : IDisposable
     {
         public Form1Tests()
