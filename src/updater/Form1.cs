@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace updater
@@ -71,7 +70,7 @@ namespace updater
                 using (Process process = Process.Start(info))
                 {
                     // Both pipes are read at once, so that neither fills and stalls svn.
-                    Task<string> errors = process.StandardError.ReadToEndAsync();
+                    var errors = process.StandardError.ReadToEndAsync();
                     Log(process.StandardOutput.ReadToEnd() + errors.Result);
                     process.WaitForExit();
                 }
