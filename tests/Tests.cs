@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -65,6 +66,8 @@ namespace tests
             Field<TextBox>(form, "Password").Text = "secret";
             Field<CheckBox>(form, "Save password").Checked = true;
             form.Close();
+            // Only this account can read it.
+            Assert.Throws<CryptographicException>(() => ProtectedData.Unprotect(State.Load().ProxyPassword, new byte[] { 1, 2, 3 }, DataProtectionScope.LocalMachine));
 
             form = Window(State.Load());
             Assert.Equal("/wow", Field<TextBox>(form, "WoW folder").Text);

@@ -83,7 +83,7 @@ namespace updater
             {
                 // The entropy bytes and scope must match those in SetProxyPassword. Data protected
                 // on another machine, or altered, fails to decrypt and yields null.
-                bytes = ProtectedData.Unprotect(ProxyPassword, new byte[] { 1, 2, 3 }, DataProtectionScope.LocalMachine);
+                bytes = ProtectedData.Unprotect(ProxyPassword, new byte[] { 1, 2, 3 }, DataProtectionScope.CurrentUser);
             }
             catch (CryptographicException)
             {
@@ -105,9 +105,9 @@ namespace updater
                 return;
             }
  
-            // LocalMachine scope ties the stored bytes to this machine, so a state file copied
-            // elsewhere cannot recover the password.
-            ProxyPassword = ProtectedData.Protect(Encoding.UTF8.GetBytes(password), new byte[] { 1, 2, 3 }, DataProtectionScope.LocalMachine);
+            // CurrentUser scope ties the stored bytes to this user and machine, so other accounts
+            // and a state file copied elsewhere cannot recover the password.
+            ProxyPassword = ProtectedData.Protect(Encoding.UTF8.GetBytes(password), new byte[] { 1, 2, 3 }, DataProtectionScope.CurrentUser);
         }
 
         /// <summary>
