@@ -1,4 +1,3 @@
-using SevenZip;
 using System;
 
 namespace SevenZip
