@@ -192,7 +192,7 @@ namespace updater
 
             // The new entry keeps Time at DateTime.MinValue and reaches disk only on the next
             // Save.
-            this._fileUploads.Add(obj);
+            _fileUploads.Add(obj);
             return obj;
         }
 
