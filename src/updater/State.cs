@@ -187,13 +187,13 @@ namespace updater
             }
 
             // Not found, so create a new upload object and return that
-            StateFileUpload obj = new StateFileUpload();
-            obj.Name = name;
+            StateFileUpload newUpload = new StateFileUpload();
+            newUpload.Name = name;
 
             // The new entry keeps Time at DateTime.MinValue and reaches disk only on the next
             // Save.
-            _fileUploads.Add(obj);
-            return obj;
+            _fileUploads.Add(newUpload);
+            return newUpload;
         }
 
         private const string STATE_FILE = "state.xml";
